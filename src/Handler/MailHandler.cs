@@ -50,12 +50,12 @@ namespace Mail.Handler
 
         public void SendMail(MailObject mailObject)
         {
-            sendMailParametersNotNull(mailObject.EmailAddress, mailObject.Subject, mailObject.Body, mailObject.Attachements, true);
+            sendMailParametersNotNull(mailObject.EmailAddress, mailObject.CCEmailAddress, mailObject.BCCEmailAddress, mailObject.Subject, mailObject.Body, mailObject.Attachements, true);
         }
 
         public void SendMailViaPopup(MailObject mailObject)
         {
-            sendMailParametersNotNull(mailObject.EmailAddress, mailObject.Subject, mailObject.Body, mailObject.Attachements, false);
+            sendMailParametersNotNull(mailObject.EmailAddress, mailObject.CCEmailAddress, mailObject.BCCEmailAddress, mailObject.Subject, mailObject.Body, mailObject.Attachements, false);
         }
 
         /// <summary>
@@ -64,6 +64,8 @@ namespace Mail.Handler
         /// </summary>
         private void sendMailParametersNotNull(
                     string address,
+                    string ccAddress,
+                    string bccAddress,
                     string subject,
                     string sBody,
                     IList<string> attachements, 
@@ -92,6 +94,14 @@ namespace Mail.Handler
                 if (!string.IsNullOrWhiteSpace(address) && Web.IsEmailAddressValid(address))
                 {
                     mailProtocol.AddRecipientTo(address);
+                }
+                if (!string.IsNullOrWhiteSpace(ccAddress) && Web.IsEmailAddressValid(ccAddress))
+                {
+                    mailProtocol.AddRecipientCC(ccAddress);
+                }
+                if (!string.IsNullOrWhiteSpace(bccAddress) && Web.IsEmailAddressValid(bccAddress))
+                {
+                    mailProtocol.AddRecipientBCC(bccAddress);
                 }
 
                 int sendMailPopupResult;
