@@ -104,21 +104,21 @@ namespace Mail.Handler
                     mailProtocol.AddRecipientBCC(bccAddress);
                 }
 
-                int sendMailPopupResult;
+                int sendMailResult;
                 if (sendDirect)
                 {
-                    sendMailPopupResult = mailProtocol.SendMailDirect(
+                    sendMailResult = mailProtocol.SendMailDirect(
                         subject,
                         sBody);
                 }
                 else
                 {
-                    sendMailPopupResult = mailProtocol.SendMailPopup(
+                    sendMailResult = mailProtocol.SendMailPopup(
                         subject,
                         sBody);
                 }
 
-                handleProtocolReturnValue(sendMailPopupResult);
+                handleProtocolReturnValue(sendMailResult);
             }
             catch (Exception exc)
             {
@@ -134,9 +134,9 @@ namespace Mail.Handler
         /// Only codes other than 0 and 1 produce a message box; a cancel is logged as a warning
         /// only.
         /// </summary>
-        private void handleProtocolReturnValue(int sendMailPopupResult)
+        private void handleProtocolReturnValue(int sendMailResult)
         {
-            if (sendMailPopupResult == 0)
+            if (sendMailResult == 0)
             {
                 //success
                 if (m_logger.IsDebugEnabled())
@@ -144,19 +144,19 @@ namespace Mail.Handler
                     m_logger.Debug("Email was sent.");
                 }
             }
-            else if (sendMailPopupResult == 1)
+            else if (sendMailResult == 1)
             {
                 //user cancels
                 m_logger.Warn("Email was not sent, user canceled.");
             }
             else
             {
-                m_logger.Error(string.Format("Email was not sent, return value: {0}.", sendMailPopupResult));
+                m_logger.Error(string.Format("Email was not sent, return value: {0}.", sendMailResult));
                 // GetError is called twice with the same code, once for the log and once for the
                 // dialog.
-                m_logger.Error(string.Format("Protocol error: {0}.", mailProtocol.GetError(sendMailPopupResult)));
+                m_logger.Error(string.Format("Protocol error: {0}.", mailProtocol.GetError(sendMailResult)));
                 m_MessageBox.Show(string.Format("Mail protocol returned this error: {0}.",
-                        mailProtocol.GetError(sendMailPopupResult)),
+                        mailProtocol.GetError(sendMailResult)),
                         "Sending mail failed",
                         MessageBoxButtons.OK);
             }
